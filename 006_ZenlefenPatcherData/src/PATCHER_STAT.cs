@@ -1,0 +1,15 @@
+namespace Zenlefen.Patcher.Data
+{
+	public enum PATCHER_STAT
+	{
+		PATCHER_VERSION,
+		PRODUCT_MIX,
+		LANGUAGE,
+		BACKGROUND,
+		OS_VERSION,
+		DOTNET_SUPPORT,
+		DOTNET_RUNNING,
+		IPS_PER_HOUR,
+		DOWNLOADS
+	}
+}
