@@ -32,6 +32,8 @@ namespace Zenlefen.Patcher.Data
             DECOMPRESS = 13,
         }
 
+        public enum SERVER_STATUS { UNKNOWN = -1, DOWN = 0, UP = 1 }
+
         public int ProductID;
         public string Name;
         public string DefaultSubDir;

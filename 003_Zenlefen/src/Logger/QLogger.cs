@@ -113,7 +113,7 @@ namespace Zenlefen.Logger {
             // Files are returned oldest first; walking from the newest end keeps the newest files
             // whose total fits maxSize, and everything at or before the first index that overflows
             // is deleted.
-            var logInfo = SyroRia.GetDirectoryInWriteDateOrder(filePath,"2*.*");
+            var logInfo = ZenlefenUtils.GetDirectoryInWriteDateOrder(filePath,"2*.*");
             long files_size = 0;
             // Stays -1 when the whole directory fits, so the delete loop below runs zero times.
             int index_start_deleting = -1;
@@ -128,20 +128,20 @@ namespace Zenlefen.Logger {
                 logInfo[lp].Delete();
             }
             //Exception.log is limited to 1mb of data
-            logInfo = SyroRia.GetDirectoryInWriteDateOrder(filePath, EXCEPTION_FILENAME);
+            logInfo = ZenlefenUtils.GetDirectoryInWriteDateOrder(filePath, EXCEPTION_FILENAME);
             if (logInfo.Count == 1) {
                 if (logInfo[0].Length > 1000000) {
                     // The tail kept is DEFAULT_MAX_QUEUE_LENGTH bytes (100000), taken from the end
                     // of the file, so the newest exceptions survive the trim.
-                    byte[] file = SyroRia.ReadFileBytes(Path.Combine(filePath, EXCEPTION_FILENAME));
+                    byte[] file = ZenlefenUtils.ReadFileBytes(Path.Combine(filePath, EXCEPTION_FILENAME));
                     byte[] last_one_meg = new byte[QLogger.DEFAULT_MAX_QUEUE_LENGTH];
                     Array.Copy(file, file.Length - (QLogger.DEFAULT_MAX_QUEUE_LENGTH), last_one_meg, 0, QLogger.DEFAULT_MAX_QUEUE_LENGTH);
-                    SyroRia.WriteBytesToFile(Path.Combine(filePath, EXCEPTION_FILENAME), last_one_meg);
+                    ZenlefenUtils.WriteBytesToFile(Path.Combine(filePath, EXCEPTION_FILENAME), last_one_meg);
                 }
             }
         }
         public static string GetNewestLogFile( string filePath) {
-            var logInfo = SyroRia.GetNewestFile(filePath, "2*.*");
+            var logInfo = ZenlefenUtils.GetNewestFile(filePath, "2*.*");
             return logInfo;
         }
         private void SetLoggerFilename(string filePath) {
@@ -177,10 +177,13 @@ namespace Zenlefen.Logger {
                     logger.LogListAll.Add(qe);
                 } catch {
                     // A line that does not parse as an entry counts as a continuation of a
-                    // multi-line message. Continuation lines after the last parsable line are
-                    // never attached.
+                    // multi-line message.
                     extraLinesString += System.Environment.NewLine + line;
                 }
+            }
+            if (extraLinesString != "" && logger.LogListAll.Count > 0) {
+                qePrev.Message = qePrev.Message + extraLinesString;
+                logger.LogListAll[logger.LogListAll.Count - 1] = qePrev;
             }
             return logger;
         }
@@ -202,7 +205,7 @@ namespace Zenlefen.Logger {
                 SetLoggerFilename(filePath);
                 
                 this.ExceptionFilename = filePath + "/" + EXCEPTION_FILENAME;                
-                SyroRia.CreateDirectoryIfDoesntExist(filePath);
+                ZenlefenUtils.CreateDirectoryIfDoesntExist(filePath);
             }
             
 

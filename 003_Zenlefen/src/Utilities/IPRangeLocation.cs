@@ -84,12 +84,12 @@ namespace Zenlefen.Utilities
 				bytes[bytesOffset++] = (byte)ip.Continent[1];
 			}
 
-			SyroRia.WriteBytesToFile(filename, bytes);
+			ZenlefenUtils.WriteBytesToFile(filename, bytes);
 		}
 
 		public static IPRangeLocation[] DeserializeFromBytes(string filename)
 		{
-			byte[] bytes = SyroRia.ReadFileBytes(filename);
+			byte[] bytes = ZenlefenUtils.ReadFileBytes(filename);
 			// The count is trusted as read; a file holding fewer than count records throws partway
 			// through.
 			int count = BitConverter.ToInt32(bytes, 0);

@@ -7,6 +7,8 @@ using System.Runtime.InteropServices;
 
 namespace Zenlefen.Utilities
 {
+	public delegate void QTimedThreadStart(int threadID);
+
 	//this class is simply a wrapper class to a regular .NET thread that
 	//also remembers the CPU time through GetCPUTimeSinceLastCall.
 	//if the thread was suspended in between, it will take into account only

@@ -46,7 +46,7 @@ namespace Zenlefen.Utilities
 			dll.CorrectHash = correctHash;
 			// A null expected hash skips the check; otherwise a missing or different hash throws
 			// before anything is loaded.
-			if (correctHash != null && !dll.HashEquals(SyroRia.MD5FileHash(filePath)))
+			if (correctHash != null && !dll.HashEquals(ZenlefenUtils.MD5FileHash(filePath)))
 			{
 				throw new InvalidDataException("Hash does not match for DLL " + filePath);
 			}
