@@ -77,7 +77,7 @@ namespace Zenlefen.Patcher.Data
             int cmp;
             if (actualVersion == Version)
                 cmp = 0;
-            else if (actualVersion.Contains("."))
+            else
             {
                 // Text after the first space is dropped before comparing, so "1.2.3 beta" compares
                 // as "1.2.3".
@@ -119,12 +119,6 @@ namespace Zenlefen.Patcher.Data
                         if (!int.TryParse(versions[num], out part) || part != 0)
                             cmp = -1;
                 }
-            }
-            else
-            {
-                // Without any dot the whole strings compare as text, so "9" counts as greater than
-                // "10".
-                cmp = actualVersion.CompareTo(Version);
             }
 
             // cmp is only tested for sign, never magnitude, so string CompareTo results outside

@@ -13,7 +13,7 @@ namespace Zenlefen.Patcher.Data
 
 		public override string ToString()
 		{
-			return "PING";
+			return "FLUSH_CACHE";
 		}
 	}
 }

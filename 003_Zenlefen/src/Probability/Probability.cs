@@ -100,10 +100,8 @@ namespace Zenlefen.Probability {
                 for (int lp = 0; lp < Span; lp++) {
                     sum += (lp)*PDF[lp];
                 }
-                // The sum is divided by Span as well as PDFSum. For min 0, max 2 and flat weights,
-                // sum = 1, so the result is 0 + (int)(1/3) = 0, not the mean 1. Truncation then
-                // rounds toward Minimum.
-                return Minimum + (int)(sum / (PDFSum * Span));
+                // Truncation rounds toward Minimum.
+                return Minimum + (int)(sum / PDFSum);
             }
             
         }
@@ -201,9 +199,7 @@ namespace Zenlefen.Probability {
             double sum = 0;            
             for (int mixtures=0; mixtures < this.TotalMixures; mixtures++ ) {
                 double xx = (x-_Mean[mixtures])/ _StdDev[mixtures];
-                // The density of each component is not divided by its StdDev, so this equals the
-                // true density only when every StdDev is 1.
-                sum += MixRatios[mixtures] * SingleNormalPD.ONE_OVER_SQRT_2PI * Math.Exp(-0.5 * xx * xx);                  
+                sum += MixRatios[mixtures] * SingleNormalPD.ONE_OVER_SQRT_2PI * Math.Exp(-0.5 * xx * xx) / _StdDev[mixtures];                  
             }
             return sum;
         }
@@ -293,9 +289,7 @@ namespace Zenlefen.Probability {
         }
         public override double p(double x) {
             double xx = (x - _Mean)/ _StdDev;
-            // Also omits the 1/StdDev factor, so this matches the normal density only for a StdDev
-            // of 1.
-            return ONE_OVER_SQRT_2PI * Math.Exp(-0.5 * xx * xx);
+            return ONE_OVER_SQRT_2PI * Math.Exp(-0.5 * xx * xx) / _StdDev;
         }
         public static double GetN_0_1_Sample(Random r) {
             double z;
@@ -309,9 +303,9 @@ namespace Zenlefen.Probability {
                 return z;
             }
 
-            // This is the Box–Muller transform with only the cosine branch. NextDouble can return
-            // 0, and Log(0) is -infinity, which makes the sample infinite.
-            double u1 = r.NextDouble();
+            // This is the Box–Muller transform with only the cosine branch. u1 lies in (0, 1], so
+            // Log(u1) stays finite.
+            double u1 = 1d - r.NextDouble();
             double u2 = r.NextDouble();
             double y = Math.Sqrt(-2 * Math.Log(u1)) * Math.Cos(2 * Math.PI * u2);            
             return y;

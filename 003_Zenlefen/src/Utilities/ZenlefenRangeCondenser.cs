@@ -62,9 +62,8 @@ namespace Zenlefen.Utilities
 				for (int i = 1; i < Items.Count; i++)
 				{
 					long next = Items[i];
-					// A duplicate has a difference of 0, so it closes the run; 1,2,2,3 gives (1,2)
-					// and (2,3).
-					if (next - current != 1)
+					// A duplicate has a difference of 0 and stays in the run; 1,2,2,3 gives (1,3).
+					if (next - current > 1)
 					{
 						Ranges.Add(new Pair(min,current));//last one was the last number, since this current is not going to be it...
 						min = next; //new min...
