@@ -5,12 +5,9 @@ using System.Security.Principal;
 using System.Configuration.Install;
 using System.ServiceProcess;
 using System.Threading;
-using HiPatchUpdatePacker;
 using Zenlefen.Logger;
 using Zenlefen.Patcher;
 using Zenlefen.Utilities;
-using HiPatchCommon;
-using HiPatchCommon.Data;
 using PatcherEngine.LocalPatcher;
 
 namespace Zenlefen.Patcher

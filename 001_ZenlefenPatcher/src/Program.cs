@@ -1,4 +1,3 @@
-using HiPatchCommon;
 using PatcherEngine.LocalPatcher;
 using Zenlefen.Logger;
 
