@@ -65,7 +65,7 @@ public class SharedLibraryTests
             loader.Load(tests.GetName(), 7, tests.CodeBase);
             Assert.Equal(7, loader.ID);
             Assert.Equal("second", ((IProbe)loader.BindToInterface(typeof(IProbe))).Where());
-            Assert.Throws<Exception>(() => loader.BindToInterface(typeof(IDisposable)));
+            Assert.Throws<Exception>(() => loader.BindToInterface(typeof(ICloneable)));
         }
         finally { AppDomain.Unload(domain); }
     }
