@@ -121,4 +121,62 @@ public class ServiceAndHelperTests : IDisposable
         Harness.StartService();
         Harness.Wait(() => H.Dispatched().Skip(before).Contains("VERSION_CHECK 12"), "product 12 checked after restart");
     }
+
+    [Fact]
+    public void Helper_RestartRunsServiceAgainUnderNewPid()
+    {
+        H.WriteConfig();
+        Harness.StartService();
+        int pid = Harness.ServicePid();
+        string log;
+        Assert.Equal(0, Harness.RunHelper("restart", out log));
+        Harness.Wait(() => Harness.ServicePid() != 0, "service running again");
+        Assert.NotEqual(pid, Harness.ServicePid());
+    }
+
+    string UpdateFolders(out string from, out string to, out string temp)
+    {
+        string root = Path.Combine(H.DataDir, Guid.NewGuid().ToString("N"));
+        from = Path.Combine(root, "from");
+        to = Path.Combine(root, "to");
+        temp = Path.Combine(root, "temp");
+        ZenlefenUtils.RecursiveDirCopyNotClean(Harness.ServiceDir, to);
+        ZenlefenUtils.RecursiveDirCopyNotClean(Harness.ServiceDir, from);
+        Directory.CreateDirectory(temp);
+        File.WriteAllText(Path.Combine(to, "version.txt"), "1");
+        File.WriteAllText(Path.Combine(from, "version.txt"), "2");
+        H.WriteConfig();
+        Harness.StartService(to);
+        return "updatepatcher=" + from + "|" + to + "|" + temp;
+    }
+
+    [Fact]
+    public void Helper_UpdatePatcherCopiesNewBuildAndRestartsService()
+    {
+        string from, to, temp, log;
+        string command = UpdateFolders(out from, out to, out temp);
+        int pid = Harness.ServicePid();
+        Assert.Equal(0, Harness.RunHelper(command, out log));
+        Assert.Equal("2", File.ReadAllText(Path.Combine(to, "version.txt")));
+        Assert.NotEqual(0, Harness.ServicePid());
+        Assert.NotEqual(pid, Harness.ServicePid());
+        Assert.Contains(to + "/HiPatchService.exe", File.ReadAllText("/proc/" + Harness.ServicePid() + "/cmdline"));
+        Assert.Equal("100", File.ReadAllText(Path.Combine(temp, "HRUPPROG.TXT")));
+        Assert.True(File.Exists(Path.Combine(temp, "HRUPPROG.EXIT")));
+        Assert.Empty(Directory.GetDirectories(temp));
+    }
+
+    [Fact]
+    public void Helper_UpdatePatcherRestoresBackupWhenCopyFails()
+    {
+        string from, to, temp, log;
+        string command = UpdateFolders(out from, out to, out temp);
+        File.WriteAllText(Path.Combine(to, "data"), "a file where the new build has a folder");
+        Directory.CreateDirectory(Path.Combine(from, "data"));
+        Assert.Equal(0, Harness.RunHelper(command, out log));
+        Assert.Contains("Restore backup", log);
+        Assert.Equal("1", File.ReadAllText(Path.Combine(to, "version.txt")));
+        Assert.True(File.Exists(Path.Combine(to, "HiPatchService.exe")));
+        Assert.NotEqual(0, Harness.ServicePid());
+    }
 }
