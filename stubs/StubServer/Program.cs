@@ -1,6 +1,9 @@
 // STAND-IN, not the real servers: a small HTTP server on 127.0.0.1 that plays the patcher's
 // dispatch server and the support site's create-support-ticket page, which can't be had here.
 //   mono StubServer.exe PORT [PRODUCTS_JSON] [DATA_DIR]
+// It also serves as the HTTP proxy (http_proxy=http://127.0.0.1:PORT) through which the support
+// dialog's fixed address reaches it; Mono's HttpListener refuses such proxied requests, so this
+// reads HTTP from a TcpListener itself.
 // Dispatch: every packet posted as JSON is checked by its hash (403 when wrong) and recorded, one
 // line each, on the output and in DATA_DIR/dispatch.log. A meta check is answered META with
 // PRODUCTS_JSON (a UnifiedPatcherDB) when that file is newer than the time the client sent, else
@@ -8,9 +11,11 @@
 // sent, else NOTHING. Support: each case is stored in DATA_DIR/cases/N (its fields and the decoded
 // attachment) and answered "OK N"; a case without user, email or description gets an error text.
 using System;
+using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Web;
@@ -32,38 +37,74 @@ static class StubServer
         ProductsFile = args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "products.json");
         DataDir = args.Length > 2 ? args[2] : ".";
         Directory.CreateDirectory(DataDir);
-        var listener = new HttpListener();
-        listener.Prefixes.Add("http://127.0.0.1:" + int.Parse(args[0]) + "/");
+        var listener = new TcpListener(IPAddress.Loopback, int.Parse(args[0]));
         listener.Start();
         Console.WriteLine("Stand-in listening on 127.0.0.1:" + args[0]);
         while (true)
         {
-            HttpListenerContext context = listener.GetContext();
-            ThreadPool.QueueUserWorkItem(_ => Handle(context));
+            TcpClient client = listener.AcceptTcpClient();
+            ThreadPool.QueueUserWorkItem(_ => Handle(client));
         }
     }
 
-    static void Handle(HttpListenerContext context)
+    /// <summary>
+    /// One request a connection: the request line (its target a path, or a whole URL when sent
+    /// to a proxy), headers, and a body of Content-Length bytes.
+    /// </summary>
+    static void Handle(TcpClient client)
     {
-        int status = 200;
-        string answer;
-        try
+        using (client)
+        using (NetworkStream stream = client.GetStream())
         {
-            string body = new StreamReader(context.Request.InputStream).ReadToEnd();
-            if (context.Request.Url.AbsolutePath.EndsWith("/create-support-ticket.aspx"))
-                answer = SupportCase(HttpUtility.ParseQueryString(body));
-            else
-                answer = Dispatch(JObject.Parse(body), ref status);
+            int status = 200;
+            string answer;
+            try
+            {
+                string target = ReadLine(stream).Split(' ')[1];
+                int length = 0;
+                for (string header = ReadLine(stream); header != ""; header = ReadLine(stream))
+                {
+                    if (header.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
+                        length = int.Parse(header.Substring(15).Trim());
+                    if (header.StartsWith("Expect: 100-continue", StringComparison.OrdinalIgnoreCase))
+                        Send(stream, "HTTP/1.1 100 Continue\r\n\r\n");
+                }
+                var body = new byte[length];
+                for (int read = 0; read < length; )
+                    read += stream.Read(body, read, length - read);
+                string text = Encoding.UTF8.GetString(body);
+                if (new Uri(new Uri("http://127.0.0.1/"), target).AbsolutePath.EndsWith("/create-support-ticket.aspx"))
+                    answer = SupportCase(HttpUtility.ParseQueryString(text));
+                else
+                    answer = Dispatch(JObject.Parse(text), ref status);
+            }
+            catch (Exception ex)
+            {
+                status = 500;
+                answer = ex.Message;
+            }
+            Send(stream, "HTTP/1.1 " + status + " " + (status == 200 ? "OK" : "Error") + "\r\nContent-Type: text/plain; charset=utf-8\r\nContent-Length: " +
+                Encoding.UTF8.GetByteCount(answer) + "\r\nConnection: close\r\n\r\n" + answer);
         }
-        catch (Exception ex)
+    }
+
+    static string ReadLine(NetworkStream stream)
+    {
+        var line = new List<byte>();
+        for (int b = stream.ReadByte(); b != '\n'; b = stream.ReadByte())
         {
-            status = 500;
-            answer = ex.Message;
+            if (b < 0)
+                throw new EndOfStreamException();
+            if (b != '\r')
+                line.Add((byte)b);
         }
-        byte[] bytes = Encoding.UTF8.GetBytes(answer);
-        context.Response.StatusCode = status;
-        context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-        context.Response.Close();
+        return Encoding.UTF8.GetString(line.ToArray());
+    }
+
+    static void Send(NetworkStream stream, string text)
+    {
+        byte[] bytes = Encoding.UTF8.GetBytes(text);
+        stream.Write(bytes, 0, bytes.Length);
     }
 
     static void Record(string file, string line)
