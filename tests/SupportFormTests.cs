@@ -144,6 +144,7 @@ public class SupportFormTests
     {
         Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:" + H.Port);
         WebRequest.DefaultWebProxy = WebRequest.GetSystemWebProxy();
+        Environment.SetEnvironmentVariable("http_proxy", null); // not for the processes of other tests
         string attachment = Path.Combine(H.DataDir, "log.zip");
         File.WriteAllBytes(attachment, Enumerable.Range(0, 300).Select(i => (byte)i).ToArray());
 
