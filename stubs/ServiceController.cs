@@ -2,8 +2,8 @@
 // with only what the install helper (002) calls, compiled into it only where the OS is not
 // Windows. It controls a service run by mono-service with the lock file /tmp/NAME.lock (where
 // mono-service keeps the service's pid): Running while that pid lives, else Stopped. Stop sends
-// SIGTERM; Start runs `mono-service -l:/tmp/NAME.lock EXE`, EXE being the one that the service it
-// last stopped was running, else NAME.exe beside the calling program.
+// SIGTERM; Start runs `mono-service -l:/tmp/NAME.lock EXE` in EXE's folder, EXE being the one that
+// the service it last stopped was running, else NAME.exe beside the calling program.
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -47,7 +47,7 @@ namespace System.ServiceProcess
             // mono-service refuses to start beside the lock file of one that died.
             File.Delete(LockFile);
             string exe = LastStoppedExe ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Name + ".exe");
-            var info = new ProcessStartInfo("mono-service", "-l:" + LockFile + " \"" + exe + "\"") { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(exe) };
+            var info = new ProcessStartInfo("mono-service", "-l:" + LockFile + " " + Path.GetFileName(exe)) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(exe) };
             Process.Start(info).WaitForExit();
         }
 

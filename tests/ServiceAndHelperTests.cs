@@ -136,7 +136,7 @@ public class ServiceAndHelperTests : IDisposable
 
     string UpdateFolders(out string from, out string to, out string temp)
     {
-        string root = Path.Combine(H.DataDir, Guid.NewGuid().ToString("N"));
+        string root = Path.Combine(H.DataDir, "install folder " + Guid.NewGuid().ToString("N"));
         from = Path.Combine(root, "from");
         to = Path.Combine(root, "to");
         temp = Path.Combine(root, "temp");
@@ -147,7 +147,7 @@ public class ServiceAndHelperTests : IDisposable
         File.WriteAllText(Path.Combine(from, "version.txt"), "2");
         H.WriteConfig();
         Harness.StartService(to);
-        return "updatepatcher=" + from + "|" + to + "|" + temp;
+        return "\"updatepatcher=" + from + "|" + to + "|" + temp + "\"";
     }
 
     [Fact]
@@ -160,7 +160,8 @@ public class ServiceAndHelperTests : IDisposable
         Assert.Equal("2", File.ReadAllText(Path.Combine(to, "version.txt")));
         Assert.NotEqual(0, Harness.ServicePid());
         Assert.NotEqual(pid, Harness.ServicePid());
-        Assert.Contains(to + "/HiPatchService.exe", File.ReadAllText("/proc/" + Harness.ServicePid() + "/cmdline"));
+        var cwd = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("readlink", "/proc/" + Harness.ServicePid() + "/cwd") { UseShellExecute = false, RedirectStandardOutput = true });
+        Assert.Equal(to, cwd.StandardOutput.ReadToEnd().Trim());
         Assert.Equal("100", File.ReadAllText(Path.Combine(temp, "HRUPPROG.TXT")));
         Assert.True(File.Exists(Path.Combine(temp, "HRUPPROG.EXIT")));
         Assert.Empty(Directory.GetDirectories(temp));
@@ -171,8 +172,7 @@ public class ServiceAndHelperTests : IDisposable
     {
         string from, to, temp, log;
         string command = UpdateFolders(out from, out to, out temp);
-        File.WriteAllText(Path.Combine(to, "data"), "a file where the new build has a folder");
-        Directory.CreateDirectory(Path.Combine(from, "data"));
+        Directory.Delete(from, true);
         Assert.Equal(0, Harness.RunHelper(command, out log));
         Assert.Contains("Restore backup", log);
         Assert.Equal("1", File.ReadAllText(Path.Combine(to, "version.txt")));

@@ -100,7 +100,7 @@ namespace Zenlefen.Utilities
 
 		/// <summary>
 		/// Copies source into target with all sub folders, overwriting; files that only the target
-		/// has are left. The first file that fails throws.
+		/// has are left. A missing source, or the first file that fails, throws.
 		/// </summary>
 		public static void RecursiveDirCopyNotClean(string source, string target)
 		{
@@ -117,8 +117,6 @@ namespace Zenlefen.Utilities
 
 		static void RecursiveDirCopy(string source, string target, bool ignoreFailures)
 		{
-			if (!Directory.Exists(source))
-				return;
 			Directory.CreateDirectory(target);
 			foreach (string file in Directory.GetFiles(source))
 			{
