@@ -70,8 +70,9 @@ static class StubServer
                         Send(stream, "HTTP/1.1 100 Continue\r\n\r\n");
                 }
                 var body = new byte[length];
-                for (int read = 0; read < length; )
-                    read += stream.Read(body, read, length - read);
+                for (int read = 0, got; read < length; read += got)
+                    if ((got = stream.Read(body, read, length - read)) == 0)
+                        throw new EndOfStreamException();
                 string text = Encoding.UTF8.GetString(body);
                 if (new Uri(new Uri("http://127.0.0.1/"), target).AbsolutePath.EndsWith("/create-support-ticket.aspx"))
                     answer = SupportCase(HttpUtility.ParseQueryString(text));
