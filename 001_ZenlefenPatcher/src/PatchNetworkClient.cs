@@ -174,7 +174,8 @@ namespace PatcherEngine.LocalPatcher
                 var db = JsonConvert.DeserializeObject<UnifiedPatcherDB>(Encoding.UTF8.GetString(reply.Meta[0]), PatcherServerAccess.JSON);
                 lock (Products)
                 {
-                    Products = db.Products.ToList();
+                    Products.Clear();
+                    Products.AddRange(db.Products);
                     foreach (Product p in Products)
                         p.Subscribed = SubscribedIDs.Contains(p.ProductID);
                 }
