@@ -39,6 +39,9 @@ public class LibraryTests
         Assert.Equal("two" + Environment.NewLine + "lines", entries[0].Message);
         Assert.Equal(LOG_LEVEL.L4_ERROR, entries[0].Level);
         Assert.Throws<FormatException>(() => new QLogEntry("lines"));
+        string rolled = Path.Combine(NewTempDir(), "rolled.log");
+        File.WriteAllText(rolled, "Restart log file due to size constraints" + Environment.NewLine + File.ReadAllText(logFile));
+        Assert.Equal("first", QLogger.NewReadOnlyListLoggerFromFile(rolled).GetLogEntriesFiltered(0, LOG_LEVEL.L0_DEBUG, null)[1].Message);
 
         file.LogException("disk", "write", new IOException("full"));
         Assert.Contains("full", File.ReadAllText(Path.Combine(dir, "Exceptions.log")));

@@ -221,6 +221,15 @@ public class SharedLibraryTests
         Assert.False(counter.InError);
         Assert.False(counter.WithinLimits);
         Assert.True(counter.InError);
+
+        bool spin = true;
+        new System.Threading.Thread(() => { while (System.Threading.Volatile.Read(ref spin)) { } }) { IsBackground = true }.Start();
+        ZenlefenPerformanceMonitor cpu = ZenlefenPerformanceMonitor.GetProcessCPUTimeCounter(pid);
+        int first = ZenlefenPerformanceMonitor.CurrentCPUusage;
+        System.Threading.Thread.Sleep(1100);
+        Assert.True(cpu.NewValue > 0);
+        Assert.True(ZenlefenPerformanceMonitor.CurrentCPUusage > 0);
+        spin = false;
     }
 
     [Fact]
@@ -251,11 +260,11 @@ public class SharedLibraryTests
     {
         var condenser = new ZenlefenRangeCondenser();
         Assert.Equal("", condenser.ToString());
-        foreach (long x in new long[] { 10, 1, 3, 2, 2, 7, 9 })
+        foreach (long x in new long[] { 10, 1, 3, 2, 2, 7, 9, 0 })
             condenser.Add(x);
-        Assert.Equal(new[] { 1L, 7, 9 }, condenser.GetRanges().Select(p => p.Start));
+        Assert.Equal(new[] { 0L, 7, 9 }, condenser.GetRanges().Select(p => p.Start));
         Assert.Equal(new[] { 3L, 7, 10 }, condenser.GetRanges().Select(p => p.End));
-        Assert.Equal("1-3; 7; 9-10", condenser.ToString());
+        Assert.Equal("0-3; 7; 9-10", condenser.ToString());
 
         int max, min;
         ZenlefenStats.Range(new[] { 4, -2, 9 }, out max, out min);

@@ -166,13 +166,13 @@ namespace Zenlefen.Logger {
                     qe = new QLogEntry(line);
                     // A line that parses closes the previous entry, so any continuation lines
                     // collected since are appended to that entry's message before it is replaced
-                    // at the end of the list.
+                    // at the end of the list; lines before the first entry are dropped.
                     if (extraLinesString != "" && logger.LogListAll.Count>0 ) {                       
                         qePrev.Message = qePrev.Message + extraLinesString;
                         logger.LogListAll.RemoveAt(logger.LogListAll.Count- 1);
                         logger.LogListAll.Add(qePrev);
-                        extraLinesString = "";
                     }
+                    extraLinesString = "";
                     qePrev = qe;
                     logger.LogListAll.Add(qe);
                 } catch {

@@ -16,6 +16,7 @@ namespace Zenlefen.Utilities
         /// </summary>
         static System.DateTime NextCPUCheckTime = DateTime.MinValue;
         static int _CachedCPUUsage = 0;
+        static PerformanceCounter cpuCounter;
         static public int CurrentCPUusage
         {
             get
@@ -25,10 +26,13 @@ namespace Zenlefen.Utilities
                     NextCPUCheckTime = DateTime.Now.AddSeconds(1);
                     try
                     {
-                        PerformanceCounter cpuCounter = new PerformanceCounter();
-                        cpuCounter.CategoryName = "Processor";
-                        cpuCounter.CounterName = "% Processor Time";
-                        cpuCounter.InstanceName = "_Total";
+                        if (cpuCounter == null)
+                        {
+                            cpuCounter = new PerformanceCounter();
+                            cpuCounter.CategoryName = "Processor";
+                            cpuCounter.CounterName = "% Processor Time";
+                            cpuCounter.InstanceName = "_Total";
+                        }
                         _CachedCPUUsage = (int)cpuCounter.NextValue();
                     }
                     catch
@@ -69,13 +73,13 @@ namespace Zenlefen.Utilities
             ZenlefenPerformanceMonitor counter = null;
             try
             {
-                counter = new ZenlefenPerformanceMonitor("Process", "Processor Time", processName);
+                counter = new ZenlefenPerformanceMonitor("Process", "% Processor Time", processName);
                 return counter;
             }
             catch
             {
                 // Unlike the virtual memory variant, a failure here propagates to the caller.
-                counter = new ZenlefenPerformanceMonitor("Process", "Processor Time", processName + ".scr");
+                counter = new ZenlefenPerformanceMonitor("Process", "% Processor Time", processName + ".scr");
                 return counter;
             }
         }

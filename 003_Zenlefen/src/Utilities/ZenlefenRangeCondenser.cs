@@ -116,9 +116,9 @@ namespace Zenlefen.Utilities
             {
                 // Uses the current culture's group separator, e.g. 1234567 prints as 1,234,567. A
                 // single-value range prints without a dash.
-                string s = Start.ToString("#,###");
+                string s = Start.ToString("#,##0");
                 if (End != Start)
-                    s += "-" + End.ToString("#,###");
+                    s += "-" + End.ToString("#,##0");
                 return s;
             }
 		}
