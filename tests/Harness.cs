@@ -95,8 +95,8 @@ public class Harness : IDisposable
 
     public static int ServicePid()
     {
-        int pid = File.Exists(LockFile) ? int.Parse(File.ReadAllText(LockFile).Trim()) : 0;
-        return Directory.Exists("/proc/" + pid) ? pid : 0;
+        int pid; // mono-service makes the lock file before it writes the pid in
+        return File.Exists(LockFile) && int.TryParse(File.ReadAllText(LockFile).Trim(), out pid) && Directory.Exists("/proc/" + pid) ? pid : 0;
     }
 
     public static void StartService(string dir = null)
