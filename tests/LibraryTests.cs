@@ -46,6 +46,13 @@ public class LibraryTests
         file.LogException("disk", "write", new IOException("full"));
         Assert.Contains("full", File.ReadAllText(Path.Combine(dir, "Exceptions.log")));
 
+        var list = new QLogger(true, null, null);
+        Exception drainError = null;
+        var drainer = new System.Threading.Thread(() => { try { for (DateTime until = DateTime.UtcNow.AddSeconds(2); DateTime.UtcNow < until; ) list.GetLogEntriesAsStrings(); } catch (Exception e) { drainError = e; } });
+        drainer.Start();
+        while (drainer.IsAlive) { for (int i = 0; i < 50; i++) list.LogInfo("m", "x"); list.Clear(); }
+        Assert.Null(drainError);
+
         File.WriteAllText(Path.Combine(dir, "2000_old.log"), new string('x', 100));
         File.SetLastWriteTimeUtc(Path.Combine(dir, "2000_old.log"), DateTime.UtcNow.AddDays(-1));
         QLogger.TrimLogDirectoryToMaxSize(dir, new FileInfo(logFile).Length);

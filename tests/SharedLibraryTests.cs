@@ -241,6 +241,7 @@ public class SharedLibraryTests
         var verifier = new ZenlefenPublicKeyEncryption(pub);
         byte[] signature = signer.Sign(data);
         Assert.True(verifier.Verify(data, signature));
+        Assert.Equal(2048 / 8, signature.Length);
         data[0] = 9;
         Assert.False(verifier.Verify(data, signature));
         Assert.Equal(data, signer.Decrypt(verifier.Encrypt(data)));

@@ -269,21 +269,24 @@ namespace Zenlefen.Logger {
         }
         public List<string> GetLogEntriesAsStrings() {
             // Reads only as many entries as were counted here; entries that arrive meanwhile are
-            // left for the next call.
-            int msg_cnt = MessageCount;
-            List<string> ls = new List<string>(msg_cnt + 200);
-            while (msg_cnt-- > 0) {
-                string line = NextMessage.ToString();
-                if (line.Contains("\n") == true) {// message contained linefeed !                   
-                    // Splitting on '\n' alone leaves a trailing '\r' on each piece when messages
-                    // use CRLF line ends.
-                    string[] lines = line.Split('\n');
-                    ls.AddRange(lines);
-                } else {
-                    ls.Add(line);
+            // left for the next call. The lock keeps a Clear, reset or filter change from emptying
+            // the queue between the count and the reads.
+            lock (ThreadSafeObject) {
+                int msg_cnt = MessageCount;
+                List<string> ls = new List<string>(msg_cnt + 200);
+                while (msg_cnt-- > 0) {
+                    string line = NextMessage.ToString();
+                    if (line.Contains("\n") == true) {// message contained linefeed !                   
+                        // Splitting on '\n' alone leaves a trailing '\r' on each piece when messages
+                        // use CRLF line ends.
+                        string[] lines = line.Split('\n');
+                        ls.AddRange(lines);
+                    } else {
+                        ls.Add(line);
+                    }
                 }
+                return ls;
             }
-            return ls;
         }
         #endregion
 

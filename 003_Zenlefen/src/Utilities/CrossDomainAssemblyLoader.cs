@@ -73,8 +73,15 @@ namespace Zenlefen.Utilities
 			throw new Exception("Cannot find " + interfaceType.Name + " in DLL " + LoadedAssembly.FullName);
 		}
 
+		[ThreadStatic]
+		static bool Resolving;
+
 		private Assembly EventAssemblyResolve(object sender, ResolveEventArgs args)
 		{
+			// The load below raises this event again for the same name when it fails; that inner
+			// call gives up, so the load throws instead of recursing.
+			if (Resolving)
+				return null;
 			object[] evidence = null;
 			// Only names containing "SyroRia" get URL evidence for the main program's folder; all
 			// others load with empty evidence.
@@ -82,8 +89,16 @@ namespace Zenlefen.Utilities
 			{
 				evidence = EvidenceForOurDirectory;
 			}
-			Assembly dll = Assembly.Load(args.Name, new Evidence(evidence, null));
-			return dll;
+			Resolving = true;
+			try
+			{
+				Assembly dll = Assembly.Load(args.Name, new Evidence(evidence, null));
+				return dll;
+			}
+			finally
+			{
+				Resolving = false;
+			}
 		}
 
 		int RemotingTimeoutSeconds = 60;

@@ -119,12 +119,12 @@ namespace Zenlefen.Utilities
 
 		/// <summary>
 		/// Binary search requires MasterList to be sorted by Start with non-overlapping ranges.
-		/// Before InitDB it returns false with both outputs null.
+		/// Before InitDB, or after InitDB with no ranges, it returns false with both outputs null.
 		/// </summary>
 		public static bool LookupCountryAndContinentFromIP(IPAddress ip, out string country, out string continent)
 		{
 			country = continent = null;
-			if (MasterList == null)
+			if (MasterList == null || MasterList.Length == 0)
 				return false;
 			int min = 0;				//inclusive
 			int max = MasterList.Length;	//exclusive - one past the max index at the start

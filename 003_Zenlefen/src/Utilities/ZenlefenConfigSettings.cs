@@ -49,7 +49,7 @@ namespace Zenlefen.Utilities
 			try
 			{
 				//select the 'add' element and match the key
-				XmlElement element = (XmlElement)node.SelectSingleNode(string.Format("//add[@key={0}]", XPathLiteral(key)));
+				XmlElement element = (XmlElement)node.SelectSingleNode(string.Format("add[@key={0}]", XPathLiteral(key)));
 
 				if (element != null)
 					return element.GetAttribute("value");
@@ -129,7 +129,7 @@ namespace Zenlefen.Utilities
             try
             {
                 // select the 'add' element that contains the key
-                XmlElement element = (XmlElement)node.SelectSingleNode(string.Format("//add[@key={0}]", XPathLiteral(key)));
+                XmlElement element = (XmlElement)node.SelectSingleNode(string.Format("add[@key={0}]", XPathLiteral(key)));
 
                 // add element found - update the value
                 if (element != null)
@@ -181,7 +181,7 @@ namespace Zenlefen.Utilities
                 // A missing key is turned into the "does not exist" exception below. Only
                 // NullReferenceException is mapped, so the InvalidOperationException above passes
                 // through unchanged.
-                node.RemoveChild(node.SelectSingleNode(string.Format("//add[@key={0}]", XPathLiteral(key))));
+                node.RemoveChild(node.SelectSingleNode(string.Format("add[@key={0}]", XPathLiteral(key))));
 
                 // save the document   
                 doc.Save(GetConfigFilePath(programName));

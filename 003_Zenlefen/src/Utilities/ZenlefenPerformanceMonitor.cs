@@ -110,6 +110,7 @@ namespace Zenlefen.Utilities
             }
             catch
             {
+                Counter.Dispose();
                 throw new InvalidOperationException("Cannot create perfmon for " + categoryName + "," + counterName + (processName == null ? "" : processName));
             }
         }

@@ -11,7 +11,7 @@ namespace Zenlefen.Utilities
 		///<summary>
 		/// Key size is public-private key pair.
 		///</summary>
-		public const int KEY_SIZE = 512;
+		public const int KEY_SIZE = 2048;
 
 		private RSACryptoServiceProvider Crypto;
 

@@ -83,13 +83,22 @@ namespace Zenlefen.Utilities
 			MemoryStream MS = new MemoryStream(encryptedData);
 			CryptoStream CS = new CryptoStream(MS, Crypto.CreateDecryptor(),
 				CryptoStreamMode.Read);
-			byte[] buf = new byte[MAX_LEN];
-			int numberDecrypted = CS.Read(buf, 0, MAX_LEN);
-			byte[] decryptedData = new byte[numberDecrypted];
-			Array.Copy(buf, decryptedData, numberDecrypted);
-			CS.Close();
-			MS.Close();
-			return decryptedData;
+			try
+			{
+				byte[] buf = new byte[MAX_LEN];
+				// A read may return fewer bytes than are left, so read until the stream ends.
+				int numberDecrypted = 0, numberRead;
+				while ((numberRead = CS.Read(buf, numberDecrypted, MAX_LEN - numberDecrypted)) > 0)
+					numberDecrypted += numberRead;
+				byte[] decryptedData = new byte[numberDecrypted];
+				Array.Copy(buf, decryptedData, numberDecrypted);
+				return decryptedData;
+			}
+			finally
+			{
+				CS.Close();
+				MS.Close();
+			}
 		}
 	}
 }

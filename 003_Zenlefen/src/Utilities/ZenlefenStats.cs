@@ -154,21 +154,21 @@ namespace Zenlefen.Utilities
 		{
 			double squaredSum = SumSquared(data);
 			double Avg = Average(data);
-			return Math.Sqrt(squaredSum/data.Length - Avg*Avg);
+			return Math.Sqrt(Math.Max(0, squaredSum/data.Length - Avg*Avg));
 		}
 
 		public static void GetMeanAndStandardDeviation(double[] data, out double mean, out double stdDev)
 		{
 			double squaredSum = SumSquared(data);
 			mean = Average(data);
-			stdDev = Math.Sqrt(squaredSum / data.Length - mean * mean);
+			stdDev = Math.Sqrt(Math.Max(0, squaredSum / data.Length - mean * mean));
 		}
 
 		public static float StandardDeviation(float[] data)
 		{
 			float squaredSum = SumSquared(data);
 			float Avg = Average(data);
-			return (float)Math.Sqrt(squaredSum/data.Length - Avg*Avg);
+			return (float)Math.Sqrt(Math.Max(0, squaredSum/data.Length - Avg*Avg));
 		}
 
 		public static double CorrelationCoefficient(double[] a, double[] b)
