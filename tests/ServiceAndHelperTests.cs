@@ -155,6 +155,17 @@ public class ServiceAndHelperTests : IDisposable
     {
         string from, to, temp, log;
         string command = UpdateFolders(out from, out to, out temp);
+        string launcher = Path.Combine(H.DataDir, "ZenlefenLauncher");
+        File.Copy("/bin/sleep", launcher);
+        var open = Harness.Start(launcher, "60", temp);
+        Assert.Equal(255, Harness.RunHelper(command, out log));
+        open.Kill();
+        open.WaitForExit();
+        Assert.Contains("still running ZenlefenLauncher.exe", log);
+        Assert.NotEqual(0, Harness.ServicePid());
+        Assert.True(File.Exists(Path.Combine(temp, "HRUPPROG.EXIT")));
+        File.Delete(Path.Combine(temp, "HRUPPROG.EXIT"));
+
         int pid = Harness.ServicePid();
         Assert.Equal(0, Harness.RunHelper(command, out log));
         Assert.Equal("2", File.ReadAllText(Path.Combine(to, "version.txt")));

@@ -220,11 +220,14 @@ namespace Zenlefen.Patcher
             }//retries
             SetUpdateProgress(tempDir, 35);
 
-            // If the launcher OR the service is running, do not update
+            // If the launcher OR the service is running, do not update; a running launcher, diag
+            // or tray program gets the stopped service started again and the progress window closed
             Process[] processes = Process.GetProcessesByName(PatcherConstants.LAUNCHER_EXE.ToLower().Replace(".exe", ""));
             if (processes != null && processes.Length >= 1)
             {
                 Log("Cannot update EXE still running " + PatcherConstants.LAUNCHER_EXE);
+                RestartService();
+                KillUpdateProgressWindow(tempDir);
                 throw new Exception("Did not successfully update the patcher");
             }
 
@@ -232,6 +235,8 @@ namespace Zenlefen.Patcher
             if (processes != null && processes.Length >= 1)
             {
                 Log("Cannot update EXE still running " + PatcherConstants.STEAM_LAUNCHER_EXE);
+                RestartService();
+                KillUpdateProgressWindow(tempDir);
                 throw new Exception("Did not successfully update the patcher");
             }
 
@@ -239,6 +244,8 @@ namespace Zenlefen.Patcher
             if (processes != null && processes.Length >= 1)
             {
                 Log("Cannot update EXE still running " + PatcherConstants.DIAG_EXE);
+                RestartService();
+                KillUpdateProgressWindow(tempDir);
                 throw new Exception("Did not successfully update the patcher");
             }
 
@@ -246,6 +253,8 @@ namespace Zenlefen.Patcher
             if (processes != null && processes.Length >= 1)
             {
                 Log("Cannot update EXE still running " + PatcherConstants.TRAY_EXE);
+                RestartService();
+                KillUpdateProgressWindow(tempDir);
                 throw new Exception("Did not successfully update the patcher");
             }
 
@@ -443,13 +452,19 @@ namespace Zenlefen.Patcher
             ServiceController sc = null;
             sc = new ServiceController("HiPatchService");
 
-            sc.Start();
-            sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(10));
-            ServiceControllerStatus sx = sc.Status;
-            Log("Service status = " + sx);
+            try
+            {
+                sc.Start();
+                sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(10));
+                ServiceControllerStatus sx = sc.Status;
+                Log("Service status = " + sx);
 
-            sc.Close();
-            return sx == ServiceControllerStatus.Running;
+                return sx == ServiceControllerStatus.Running;
+            }
+            finally
+            {
+                sc.Close();
+            }
         }//startservice
 
         /**
@@ -457,15 +472,14 @@ namespace Zenlefen.Patcher
          */
         private static bool StopService()
         {
+            ServiceController sc = null;
             try
             {
                 Log("Stop service");
-                ServiceController sc = null;
                 sc = new ServiceController("HiPatchService");
                 if (sc.Status == ServiceControllerStatus.Stopped)
                 {
                     Log("Service already stopped");
-                    sc.Close();
                     return true;
                 }
 
@@ -473,7 +487,6 @@ namespace Zenlefen.Patcher
                 sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(10));
                 ServiceControllerStatus sx = sc.Status;
 
-                sc.Close();
                 Log("Service status = " + sx);
 
                 return sx == ServiceControllerStatus.Stopped;
@@ -481,6 +494,11 @@ namespace Zenlefen.Patcher
             catch
             {
                 return false;
+            }
+            finally
+            {
+                if (sc != null)
+                    sc.Close();
             }
         }//stop service
 
@@ -566,6 +584,9 @@ namespace Zenlefen.Patcher
                 // request time to be taken up before the process exits.
                 Thread.Sleep(5000);
 
+                if (client != null)
+                    client.Dispose();
+
             }
             catch ( Exception ex )
             {
@@ -646,6 +667,8 @@ namespace Zenlefen.Patcher
                         Log("Failed to subscribe to product " + productid);
                     }
                 }//foreach
+
+                client.Dispose();
             }
             catch (ThreadAbortException)
             {
