@@ -149,14 +149,14 @@ public class SupportFormTests
         File.WriteAllBytes(attachment, Enumerable.Range(0, 300).Select(i => (byte)i).ToArray());
 
         var dialog = new DialogDriver();
-        dialog.Fill("player", "player@mail.example", "it will not download", 4);
+        dialog.Fill("Tom & Jerry+1", "player+tag@mail.example", "it will not download", 4);
         bool created = false;
         dialog.Form.Invoke(new Action(() => created = dialog.Form.CreateTicketWithAttachment(attachment, "extra info")));
         Assert.True(created);
         string folder = Directory.GetDirectories(Path.Combine(H.DataDir, "cases")).Single();
         Assert.Equal(File.ReadAllBytes(attachment), File.ReadAllBytes(Path.Combine(folder, "attachment")));
         string fields = File.ReadAllText(Path.Combine(folder, "case.txt"));
-        Assert.Contains("email: player@mail.example", fields);
+        Assert.Contains("user: Tom & Jerry+1" + Environment.NewLine + "email: player+tag@mail.example", fields);
         Assert.Contains("Download had started but will not finish", fields);
         Assert.Contains("extra info", fields);
 

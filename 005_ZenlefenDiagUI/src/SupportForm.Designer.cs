@@ -118,11 +118,11 @@ namespace Zenlefen.DiagUI
       try
       {
         string address = "http://account.studio.example/response/create-support-ticket.aspx";
-        string s3 = "user=" + HttpUtility.HtmlEncode(this.tbUsername.Text) + "&email=" + this.tbEmail.Text + "&cat=" + HttpUtility.HtmlEncode("Patcher Support Case: [" + this.ddlType.SelectedItem.ToString() + "]") + "&game=" + s1 + "&hash=" + this.HashForTicket(this.tbUsername.Text, this.tbEmail.Text) + "&desc=" + HttpUtility.HtmlEncode(s2.Replace("<", "(").Replace(">", ")").Replace("&", " and "));
+        string s3 = "user=" + HttpUtility.UrlEncode(this.tbUsername.Text) + "&email=" + HttpUtility.UrlEncode(this.tbEmail.Text) + "&cat=" + HttpUtility.UrlEncode("Patcher Support Case: [" + this.ddlType.SelectedItem.ToString() + "]") + "&game=" + s1 + "&hash=" + this.HashForTicket(this.tbUsername.Text, this.tbEmail.Text) + "&desc=" + HttpUtility.UrlEncode(s2.Replace("<", "(").Replace(">", ")").Replace("&", " and "));
         if (attachFile != null)
         {
           byte[] data = File.ReadAllBytes(attachFile);
-          s3 = s3 + "&attach=" + SupportForm.base64_encode(data);
+          s3 = s3 + "&attach=" + HttpUtility.UrlEncode(SupportForm.base64_encode(data));
         }
         using (WebClient webClient = new WebClient())
         {
@@ -136,8 +136,9 @@ namespace Zenlefen.DiagUI
         }
         return true;
       }
-      catch
+      catch (Exception ex)
       {
+        SupportForm.LastError = ex.Message;
         return false;
       }
     }

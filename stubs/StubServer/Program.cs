@@ -185,9 +185,8 @@ static class StubServer
                 if (key != "attach")
                     text.AppendLine(key + ": " + form[key]);
             File.WriteAllText(Path.Combine(folder, "case.txt"), text.ToString());
-            // The form is posted without URL encoding, so the attachment's base64 '+' arrives as ' '.
             if (form["attach"] != null)
-                File.WriteAllBytes(Path.Combine(folder, "attachment"), Convert.FromBase64String(form["attach"].Replace(' ', '+')));
+                File.WriteAllBytes(Path.Combine(folder, "attachment"), Convert.FromBase64String(form["attach"]));
             Record("support.log", "CASE " + number + " " + form["email"]);
             return "OK " + number;
         }
