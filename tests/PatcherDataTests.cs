@@ -41,6 +41,8 @@ public class PatcherDataTests
         game.Icon = new Bitmap(2, 3);
         var copy = new Game { ID = 987655, Name = "Arena", IconBytes = game.IconBytes };
         Assert.Equal(new Size(2, 3), copy.Icon.Size);
+        copy.Icon = new Bitmap(4, 5);
+        Assert.Equal(new Size(4, 5), copy.Icon.Size);
         var games = new[] { game, copy };
         Assert.Same(copy, Game.FindByID(987655, games));
         Assert.Null(Game.FindByID(1, games));

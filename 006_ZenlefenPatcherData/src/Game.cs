@@ -59,6 +59,11 @@ namespace Zenlefen.Patcher.Data
             set
             {
                 string path = Path.GetTempPath() + "/" + ID + CON_TEMP_FILE;
+                // The image the getter loaded holds this file open, so it is released before the
+                // file is rewritten; the next get loads the new icon.
+                if (_Icon != null && _Icon != value)
+                    _Icon.Dispose();
+                _Icon = null;
                 value.Save(path, ImageFormat.Png);
                 IconBytes = ZenlefenUtils.ReadFileBytes(path);
             }
