@@ -65,7 +65,14 @@ namespace Zenlefen.Patcher
                     for (int i = 0; i < 2; i++)
                     {
                         sc.Start();
-                         sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(20));
+                        // A wait that runs out leaves the status check below to fail this attempt.
+                        try
+                        {
+                            sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(20));
+                        }
+                        catch (System.ServiceProcess.TimeoutException)
+                        {
+                        }
                     if (sc.Status == ServiceControllerStatus.Running)
                     {
                         WriteLog("HiPatchServiceinstalled and started", false);
@@ -84,8 +91,8 @@ namespace Zenlefen.Patcher
                 }
                 catch (Exception eek)
                 {
-                    // Any exception from starting or waiting ends the attempts. It is logged and
-                    // not rethrown, so the install itself is not rolled back.
+                    // Any other exception from starting or waiting ends the attempts. It is logged
+                    // and not rethrown, so the install itself is not rolled back.
                     WriteLog("HiPatchServiceExeception starting " + eek.ToString(), true);
                     sc.Close();
                 }
@@ -104,9 +111,11 @@ namespace Zenlefen.Patcher
                 if (!EventLog.SourceExists(sSource))
                     EventLog.CreateEventSource(sSource, "Application");
 
-                EventLog eLog = new EventLog("Application");
-                eLog.Source = sSource;
-                eLog.WriteEntry(msg, error ? EventLogEntryType.Error : EventLogEntryType.Information);
+                using (EventLog eLog = new EventLog("Application"))
+                {
+                    eLog.Source = sSource;
+                    eLog.WriteEntry(msg, error ? EventLogEntryType.Error : EventLogEntryType.Information);
+                }
             }
             catch
             {
