@@ -98,6 +98,7 @@ public class SharedLibraryTests
         clone.DebugSetPDF(2, 0);
         Assert.Equal(0.25, tab.p(2), 6);
         Assert.Equal(1, new TabularIntegerPD(0, 2).Mean);
+        Assert.Equal(3, new TabularIntegerPD(0, 6).Mean);
 
         var normal = new SingleNormalPD(5, 2);
         Assert.InRange(Enumerable.Range(0, 4000).Average(i => normal.GetSample(r)), 4.8, 5.2);

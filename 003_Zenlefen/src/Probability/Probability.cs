@@ -100,8 +100,9 @@ namespace Zenlefen.Probability {
                 for (int lp = 0; lp < Span; lp++) {
                     sum += (lp)*PDF[lp];
                 }
-                // Truncation rounds toward Minimum.
-                return Minimum + (int)(sum / PDFSum);
+                // Rounding to 9 places first drops float error, so a flat 0..6 gives 3, not 2.
+                // Truncation then rounds toward Minimum.
+                return Minimum + (int)Math.Round(sum / PDFSum, 9);
             }
             
         }
